@@ -20,6 +20,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
+namespace TalvaLor;
+
 internal class UninstallWindow : Window
 {
     /// <summary>
