@@ -19,6 +19,7 @@ public sealed class WorkerTests : IDisposable
         "Public/Desktop/SYLAVIA Support Server.lnk", "ProgramData/Microsoft/Windows/Start Menu/Programs/SYLAVIA Support Server.lnk" };
     private static readonly string[] StreamerItems = { "ProgramFiles/RalriTra/Streamer", "ProgramData/CKSupport", "state/services/CKStreamer",
         "state/tasks/CKStreamer Watchdog", Cv + "Run/CKStreamer", Cv + "Uninstall/CKStreamer", Cv + "Policies/System/SoftwareSASGeneration" };
+    private static readonly string[] Everything = ServerItems.Concat(StreamerItems).Append("ProgramData/CKServer").Append("AppData/CKSupport").ToArray();
     private readonly string tmp = Directory.CreateTempSubdirectory("sylavia-").FullName;
 
     public void Dispose() => Directory.Delete(tmp, true);
@@ -66,7 +67,7 @@ public sealed class WorkerTests : IDisposable
         Assert.Equal(0, code);
         Assert.Equal("OK|All done.", lines[^1]);
         Assert.DoesNotContain(lines, l => l.StartsWith("WARN|") || l.StartsWith("ERR|"));
-        Assert.All(ServerItems.Concat(StreamerItems).Append("ProgramData/CKServer").Append("AppData/CKSupport"), i => Assert.False(Left(i), i));
+        Assert.All(Everything, i => Assert.False(Left(i), i));
     }
 
     [Fact]
@@ -128,7 +129,7 @@ public sealed class WorkerTests : IDisposable
         Assert.Contains("INFO|Would stop the streamer service CKStreamer", lines);
         Assert.Contains("INFO|Would remove the service CKStreamer", lines);
         Assert.DoesNotContain(lines, l => l.StartsWith("OK|Removed"));
-        Assert.All(ServerItems.Concat(StreamerItems).Append("ProgramData/CKServer").Append("AppData/CKSupport"), i => Assert.True(Left(i), i));
+        Assert.All(Everything, i => Assert.True(Left(i), i));
         Assert.Equal("RUNNING", File.ReadAllText(P("state/services/CKStreamer")).Trim());
         Assert.Single(Directory.GetFiles(P("Backups"), "*.zip"));
     }
@@ -141,7 +142,7 @@ public sealed class WorkerTests : IDisposable
         var (code, lines) = Run(All.Append("-BackupTo").Append(P("taken")).ToArray());
         Assert.Equal(2, code);
         Assert.StartsWith("ERR|The backup failed", lines[^1]);
-        Assert.All(ServerItems.Concat(StreamerItems).Append("ProgramData/CKServer").Append("AppData/CKSupport"), i => Assert.True(Left(i), i));
+        Assert.All(Everything, i => Assert.True(Left(i), i));
     }
 
     [Fact]
