@@ -43,7 +43,8 @@ internal class UninstallWindow : Window
     private string backupDir;
     /// <summary>
     /// Set on the worker thread when the script reports a BACKUP| line, or by demo mode. Finish
-    /// shows the "Open backup folder" button only when this is non-null.
+    /// shows the "Open backup folder" button only when this is non-null. ShowRun resets it to null
+    /// at the start of every run.
     /// </summary>
     private string backupFile;
 
@@ -497,6 +498,7 @@ internal class UninstallWindow : Window
     private void ShowRun(bool demo)
     {
         Choice c = chosen;
+        backupFile = null;
         var log = new StackPanel();
         var scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = log };
         var status = T("Working... please do not close this window.", 14, Text, FontWeights.SemiBold);
