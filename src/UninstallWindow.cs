@@ -551,7 +551,7 @@ internal class UninstallWindow : Window
         // Maps the kind to an icon and colour, with unknown kinds getting a muted bullet. STEP
         // rows get extra top space and bold text, INFO text is muted, and the log scrolls to the
         // newest row.
-        void Line2(string kind, string text)
+        void LogLine(string kind, string text)
         {
             (string icon, Brush color) = kind switch
             {
@@ -587,22 +587,22 @@ internal class UninstallWindow : Window
         // show the backup button as in a real run.
         if (demo)
         {
-            Line2("STEP", "Stopping the programs");
-            Line2("OK", "Server stopped"); Line2("OK", "Streamer stopped"); Line2("OK", "Console closed");
-            Line2("STEP", "Making the backup");
-            Line2("INFO", @"Copied C:\ProgramData\CKServer"); Line2("INFO", @"Copied C:\ProgramData\CKSupport");
+            LogLine("STEP", "Stopping the programs");
+            LogLine("OK", "Server stopped"); LogLine("OK", "Streamer stopped"); LogLine("OK", "Console closed");
+            LogLine("STEP", "Making the backup");
+            LogLine("INFO", @"Copied C:\ProgramData\CKServer"); LogLine("INFO", @"Copied C:\ProgramData\CKSupport");
             backupFile = Path.Combine(backupDir, "SYLAVIA-Support-backup-demo.zip");
-            Line2("OK", "Backup saved: " + backupFile + " (14 files, 0.3 MB)");
-            Line2("STEP", "Removing the server");
-            Line2("OK", "Start-up task, firewall rules and shortcuts removed");
-            Line2("OK", "Removed the server program");
-            Line2("OK", "Removed the server's data (accounts, computers, certificate)");
-            Line2("STEP", "Removing the streamer from this PC");
-            Line2("OK", "Service, watchdog, start-up entry and Apps & features entry removed");
-            Line2("OK", "Removed the streamer program");
-            Line2("STEP", "Removing the console");
-            Line2("OK", "Removed the console settings (server address and favourites)");
-            Line2("OK", "All done.");
+            LogLine("OK", "Backup saved: " + backupFile + " (14 files, 0.3 MB)");
+            LogLine("STEP", "Removing the server");
+            LogLine("OK", "Start-up task, firewall rules and shortcuts removed");
+            LogLine("OK", "Removed the server program");
+            LogLine("OK", "Removed the server's data (accounts, computers, certificate)");
+            LogLine("STEP", "Removing the streamer from this PC");
+            LogLine("OK", "Service, watchdog, start-up entry and Apps & features entry removed");
+            LogLine("OK", "Removed the streamer program");
+            LogLine("STEP", "Removing the console");
+            LogLine("OK", "Removed the console settings (server address and favourites)");
+            LogLine("OK", "All done.");
             Finish(0);
             return;
         }
@@ -632,7 +632,7 @@ internal class UninstallWindow : Window
         if (c.Backup)    { psi.ArgumentList.Add("-BackupTo"); psi.ArgumentList.Add(backupDir); }
         if (dry)          psi.ArgumentList.Add("-DryRun");
 
-        Line2("INFO", "Started" + (dry ? " (dry run)" : "") + " on " + Environment.MachineName);
+        LogLine("INFO", "Started" + (dry ? " (dry run)" : "") + " on " + Environment.MachineName);
 
         // Runs off the UI thread so reading the script's output does not freeze the window.
         Task.Run(() =>
@@ -645,7 +645,7 @@ internal class UninstallWindow : Window
                 proc.ErrorDataReceived += (_, e) =>
                 {
                     if (string.IsNullOrWhiteSpace(e.Data)) return;
-                    Dispatcher.Invoke(() => Line2("WARN", e.Data));
+                    Dispatcher.Invoke(() => LogLine("WARN", e.Data));
                 };
                 proc.BeginErrorReadLine();
                 string l;
@@ -663,7 +663,7 @@ internal class UninstallWindow : Window
                     { backupFile = txt.Substring(7); continue; }
                     // Invoke waits for the UI thread, so rows appear in the order the script wrote
                     // them.
-                    Dispatcher.Invoke(() => Line2(kind, txt));
+                    Dispatcher.Invoke(() => LogLine(kind, txt));
                 }
                 // Stdout has already reached end-of-stream here. The parameterless WaitForExit
                 // also waits for the asynchronous stderr reader to drain.
@@ -671,7 +671,7 @@ internal class UninstallWindow : Window
                 code = proc.ExitCode;
             }
             catch (Exception ex)
-            { Dispatcher.Invoke(() => Line2("ERR", "Could not run the removal: " + ex.Message)); }
+            { Dispatcher.Invoke(() => LogLine("ERR", "Could not run the removal: " + ex.Message)); }
             // The temp script is deleted whether or not the run succeeded, and a failed delete is
             // ignored.
             try { File.Delete(script); } catch { }
