@@ -97,7 +97,7 @@ internal class UninstallWindow : Window
                                  "SYLAVIA Support Backups");
         // Takes the argument right after --preview. It is null when the flag is absent or is the
         // last argument, e.g. {"--preview","a.png"} gives "a.png".
-        string prev = args.SkipWhile(a => a != "--preview").Skip(1).FirstOrDefault();
+        string preview = args.SkipWhile(a => a != "--preview").Skip(1).FirstOrDefault();
 
         this.dry = args.Contains("--dry");
         Title = "SYLAVIA Support Uninstaller" + (dry ? " (dry run)" : "");
@@ -114,17 +114,17 @@ internal class UninstallWindow : Window
 
         // --demo opens straight on the run page with sample lines;
         // --select <1-5> opens the confirmation page for that choice.
-        string p = args.SkipWhile(a => a != "--select").Skip(1).FirstOrDefault();
+        string select = args.SkipWhile(a => a != "--select").Skip(1).FirstOrDefault();
         // --demo wins over --select and uses Choices[1], so the sample log includes a backup step.
         // For example --select 3 picks Choices[2]. A missing, non-numeric or out-of-range value
         // falls back to the choose page.
         if (args.Contains("--demo")) { chosen = Choices[1]; ShowRun(true); }
-        else if (int.TryParse(p, out int i) && i >= 1 && i <= Choices.Length)
+        else if (int.TryParse(select, out int i) && i >= 1 && i <= Choices.Length)
         { chosen = Choices[i - 1]; ShowConfirm(); }
         else ShowChoose();
 
         // --preview <path-to-png>: render the finished window to the PNG and quit.
-        if (prev != null)
+        if (preview != null)
         {
             // The handler is async so it can wait before capturing. It runs after the first page,
             // whichever one it is, has been drawn.
@@ -140,7 +140,7 @@ internal class UninstallWindow : Window
                 var enc = new PngBitmapEncoder();
                 enc.Frames.Add(BitmapFrame.Create(rtb));
                 // File.Create overwrites an existing file at that path.
-                using (var fs = File.Create(prev)) enc.Save(fs);
+                using (var fs = File.Create(preview)) enc.Save(fs);
                 Application.Current.Shutdown();
             };
         }
