@@ -178,13 +178,12 @@ internal class UninstallWindow : Window
     /// </summary>
     private Button Btn(string text, Brush bg, Brush fg = null, double width = 150)
     {
-        var b = new Button
+        return new Button
         {
             Content = text, Width = width, Height = 40, FontSize = 14, FontWeight = FontWeights.SemiBold,
             Foreground = fg ?? Brushes.White, Background = bg, BorderThickness = new Thickness(0),
             Cursor = Cursors.Hand, Template = BtnTemplate(),
         };
-        return b;
     }
 
     /// <summary>
@@ -236,10 +235,9 @@ internal class UninstallWindow : Window
         tag.Child = T("TECHNICIANS ONLY", 10.5, Cyan, FontWeights.SemiBold);
         Grid.SetColumn(tag, 1); g.Children.Add(tag);
 
-        var border = new Border { Padding = new Thickness(30, 24, 30, 18), Child = g,
-                                  BorderBrush = Line, BorderThickness = new Thickness(0, 0, 0, 1),
-                                  Background = Panel };
-        return border;
+        return new Border { Padding = new Thickness(30, 24, 30, 18), Child = g,
+                            BorderBrush = Line, BorderThickness = new Thickness(0, 0, 0, 1),
+                            Background = Panel };
     }
 
     /// <summary>
